@@ -31,7 +31,7 @@ namespace WinPlayerBuildProgram
             }
         }
 
-        protected override NPath PlayerPluginsDir => (string)$"{PlayerDataDir}/Plugins";
+        protected override NPath PlayerPluginsDir => $"{PlayerDataDir}/Plugins";
 
         protected override NPath BurstPluginSourcePath => PlayerBuildConfig.StagingArea + "/Data/Plugins";
 
